@@ -20,7 +20,6 @@ using NationalInstruments.Skyline.MessageBus.Auth;
 using NationalInstruments.Skyline.MessageBus.Interfaces;
 using NationalInstruments.Skyline.SkylineMessageLibrary.AuditTrailMessages;
 using NationalInstruments.Skyline.SkylineMessageLibrary.ConfigurationMessages;
-using NationalInstruments.Skyline.SkylineMessageLibrary.MessageObjects;
 using NationalInstruments.Skyline.SkylineUtilities;
 
 namespace NationalInstruments.Skyline.FileIngestion
@@ -61,9 +60,9 @@ namespace NationalInstruments.Skyline.FileIngestion
         private static readonly Collation DefaultPropertyQueryCollation =
             new Collation("en", strength: CollationStrength.Primary);
 
-        private readonly string[] localServiceGroups;
+        private readonly string[] localServiceGroups = new string[0];
 
-        internal static readonly Entity EmptyEntity;
+        internal static readonly Entity EmptyEntity = new Entity();
 
         private static string _configurationName;
 

@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Amazon.S3;
 using MongoDB.Bson;
-using NationalInstruments.Skyline.FileIngestion.Exceptions;
 using NationalInstruments.Skyline.FileIngestion.FileIngestionMessages;
 using NationalInstruments.Skyline.FileIngestion.Http.V1;
 using NationalInstruments.Skyline.FileIngestion.Model;
@@ -548,7 +547,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                         // rather than nothing from the end of the stream.
                         stream.Position = 0;
 
-                        var path = _fileIngestionStore.UploadFile(file.FilePath, _serviceGroupName, stream, mode, file.Metadata, authResult: file.AuthResult);
+                        var path = _fileIngestionStore.UploadFile(file.FilePath, _serviceGroupName, stream, mode, file.Metadata, FileIngestionService.EmptyEntity, file.AuthResult);
                         if (path.Error != null)
                         {
                             _traceLogger.Error("Error while storing file.", path.Error);
@@ -929,8 +928,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             _traceLogger.Log(_amqpTracePoint, "Receive file (download).");
             var request = message.ToFileReceiveRoutedMessage();
 
-            var metadataResult = _fileIngestionStore.QueryFiles(_serviceGroupName, ids: new IdsQuery { Ids = new List<string> { request.Id } }, take: 1,
-                                                                    skip: 0, authResult: request.AuthResult, totalCount: out _);
+            var metadataResult = _fileIngestionStore.QueryFiles(_serviceGroupName, 0, 1, null, new IdsQuery { Ids = new List<string> { request.Id } }, null, null, null,
+                                                                    null, null, null, null, request.AuthResult, out _);
             if (metadataResult.Error != null)
             {
                 _amqpServiceCommunicator.PublishGenericResponse(request, metadataResult.Error);
@@ -1039,8 +1038,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             _traceLogger.Log(_amqpTracePoint, "Receive file request (download).");
             var request = message.ToFileReceiveRequest();
 
-            var metadataResult = _fileIngestionStore.QueryFiles(_serviceGroupName, ids: new IdsQuery { Ids = new List<string> { request.Id } }, take: 1,
-                                                                    skip: 0, authResult: request.AuthResult, totalCount: out _);
+            var metadataResult = _fileIngestionStore.QueryFiles(_serviceGroupName, 0, 1, null, new IdsQuery { Ids = new List<string> { request.Id } }, null, null, null,
+                                                                    null, null, null, null, request.AuthResult, out _);
             // Call failed/error.
             if (metadataResult.Error != null)
             {
@@ -1368,9 +1367,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         {
             _traceLogger.Log(_amqpTracePoint, "Receive query available files.");
             var request = message.ToFileQueryAvailableFilesRequest();
-            var store = _fileIngestionStore.QueryFiles(_serviceGroupName, request.Skip, request.Take, created: request.CreatedQuery, sizeMin: request.SizeMinQuery,
-                                                          sizeMax: request.SizeMaxQuery, path: request.PathQuery, extension: request.ExtensionQuery,
-                                                          ids: request.IdQuery, properties: request.PropertiesQuery, authResult: message.AuthResult, totalCount: out var list);
+            var store = _fileIngestionStore.QueryFiles(_serviceGroupName, request.Skip, request.Take, null, null, request.CreatedQuery, request.SizeMinQuery,
+                                                          request.SizeMaxQuery, request.PathQuery, request.ExtensionQuery,
+                                                          request.IdQuery, request.PropertiesQuery, message.AuthResult, out var list);
 
             // Same rule as the list query: a total that cannot fit in an int is sent as -1.
             var count = list > int.MaxValue ? -1 : (int)list;
@@ -1388,7 +1387,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         {
             _traceLogger.Log(_amqpTracePoint, "Receive delete file.");
             var request = message.ToFileDeleteRoutedMessage();
-            var result = _fileIngestionStore.DeleteFiles(request.Ids, client: _serviceGroupName, authResult: message.AuthResult, fromDirectory: false);
+            var result = _fileIngestionStore.DeleteFiles(request.Ids, false, _serviceGroupName, FileIngestionService.EmptyEntity, message.AuthResult);
 
             Error error = null;
             if (result != null)
@@ -1397,7 +1396,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                 // Unknown store error names fall back to an internal service error, so the caller
                 // always receives an Error instead of nothing.
                 error = errorCode != null ? new Error(errorCode, result.Args.ToArray())
-                                     : new Error(Errors.SkylineErrorCodes.InternalServiceError);
+                                     : new Error(SkylineErrorCodes.InternalServiceError);
             }
 
             _amqpServiceCommunicator.PublishGenericResponse(request, error);
@@ -1469,8 +1468,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             var request = message.ToFileGetServerPathRequest();
             string id = request.Id;
 
-            var metadataResult = _fileIngestionStore.QueryFiles(_serviceGroupName, ids: new IdsQuery { Ids = new List<string> { request.Id } }, take: 1,
-                                                                    skip: 0, authResult: request.AuthResult, totalCount: out _);
+            var metadataResult = _fileIngestionStore.QueryFiles(_serviceGroupName, 0, 1, null, new IdsQuery { Ids = new List<string> { request.Id } }, null, null, null,
+                                                                    null, null, null, null, request.AuthResult, out _);
             // Call failed/error.
             if (metadataResult.Error != null)
             {

@@ -229,6 +229,32 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
             }
         }
 
+        /// <summary>
+        /// Uploads the stream as the object at the path, with the file's Name as the original name.
+        /// The mode does not apply: an object is always written whole.
+        /// </summary>
+        public ResultTuple<long> StoreFile(string filePath, Stream stream, FileMode mode, FileIngestionMetadata metadata)
+        {
+            string bucketName = RetrieveBucketName(filePath);
+            try
+            {
+                string originalFileName = null;
+                metadata?.Properties?.TryGetValue("Name", out originalFileName);
+                UploadToS3(stream, GetS3Key(filePath), originalFileName, bucketName);
+            }
+            catch (AggregateException e) when (e.InnerException is AmazonS3Exception ex)
+            {
+                // Errors about the bucket also name the bucket.
+                Error error = ex.ErrorCode != null && ex.ErrorCode.Contains("Bucket")
+                    ? new Error(ErrorCodes.FileIngestionErrorAmazonS3UploadBucket, ex.ErrorCode, bucketName)
+                    : new Error(ErrorCodes.FileIngestionErrorAmazonS3Upload, ex.ErrorCode);
+                _traceLogger.Error(error);
+                return new ResultTuple<long>(error);
+            }
+
+            return GetFileSize(filePath);
+        }
+
         private void UploadToS3(Stream stream, string key, string originalFileName, string bucketName)
         {
             // Uploads at or above 20 * 1,048,576 = 20,971,520 bytes are sent in parts; smaller
