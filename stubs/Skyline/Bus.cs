@@ -177,7 +177,8 @@ namespace NationalInstruments.Skyline.MessageBus
                     // connection one at a time.
                     var connection = MessageService.CreateConnection();
                     var channel = connection.CreateModel();
-                    channel.QueueDeclare(QueueName, durable: false, exclusive: false, autoDelete: false, arguments: null);
+                    // An instance's own queue goes away with the instance.
+                    channel.QueueDeclare(QueueName, durable: false, exclusive: false, autoDelete: QueueName == InstanceQueue, arguments: null);
                     channel.BasicQos(0, 1, false);
                     var consumer = new EventingBasicConsumer(channel);
                     consumer.Received += (sender, delivery) => Receive(channel, delivery);
