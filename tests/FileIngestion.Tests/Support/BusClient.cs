@@ -23,6 +23,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests.Support
         private readonly IConnection _connection;
         private readonly IModel _channel;
         private readonly List<Received> _received = new List<Received>();
+        private bool _consumingAuditTrail;
 
         public BusClient()
         {
@@ -41,6 +42,12 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests.Support
         /// </summary>
         public void ConsumeAuditTrail()
         {
+            if (_consumingAuditTrail)
+            {
+                return;
+            }
+
+            _consumingAuditTrail = true;
             _channel.QueueDeclare("AuditTrail", durable: false, exclusive: false, autoDelete: false);
             _channel.QueuePurge("AuditTrail");
             Consume("AuditTrail", "audit");
