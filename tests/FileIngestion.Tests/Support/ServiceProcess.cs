@@ -33,7 +33,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests.Support
             };
             foreach (var setting in settings ?? new Dictionary<string, string>())
             {
-                section[setting.Key] = setting.Value;
+                // Setting names that carry the service group are written with "{group}".
+                section[setting.Key.Replace("{group}", Group)] = setting.Value;
             }
 
             File.WriteAllText(Path.Combine(configFolder, "FileIngestion.json"), new JObject { ["FileIngestion"] = section }.ToString());
@@ -106,7 +107,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests.Support
             }
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
