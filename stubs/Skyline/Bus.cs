@@ -255,21 +255,7 @@ namespace NationalInstruments.Skyline.MessageBus
 
         private void Reply(GenericMessage message, Error error)
         {
-            var routingSource = new RoutingSource(message.CorrelationId, message.ReplyTo);
-            _messageService.PublishResponse(new GenericResponse(routingSource, error), InstanceQueue);
-        }
-
-        private class RoutingSource : IRoutingSource
-        {
-            public RoutingSource(string correlationId, string replyTo)
-            {
-                CorrelationId = correlationId;
-                ReplyTo = replyTo;
-            }
-
-            public string CorrelationId { get; }
-
-            public string ReplyTo { get; }
+            _messageService.PublishResponse(new GenericResponse(message, error), InstanceQueue);
         }
     }
 

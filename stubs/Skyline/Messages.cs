@@ -114,7 +114,7 @@ namespace NationalInstruments.Skyline.MessageBus
     /// <summary>
     /// A message as it arrives: its type name, JSON body, route and the caller's API key and auth result.
     /// </summary>
-    public class GenericMessage
+    public class GenericMessage : IRoutingSource
     {
         public GenericMessage(string type, string body, string correlationId, string replyTo, string apiKey)
         {
