@@ -189,7 +189,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             FileIngestionMetadataModel originalMetadataModel = queryFilesResult.Result.FirstOrDefault();
             if (originalMetadataModel == null)
             {
-                return new ResultTuple<FileIngestionMetadata>(queryFilesResult.Error);
+                return new ResultTuple<FileIngestionMetadata>(new Error(ErrorCodes.FileIngestionIdNotFound, id));
             }
 
             // The negation matters: onlyWorkspaceUpdate is true when no property change needs the
@@ -336,7 +336,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             var metadataModel = queryFilesResult.Result.FirstOrDefault();
             if (metadataModel == null)
             {
-                return new Error(ErrorCodes.FileIngestionIdNotFound);
+                return new Error(ErrorCodes.FileIngestionIdNotFound, id);
             }
 
             if (!_authHelper.IsFileDownloadAllowed(new[] { metadataModel }, authResult))
