@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using Amazon.S3;
 using MongoDB.Bson;
@@ -55,6 +56,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
             var download = new FileReceiveRoutedMessage { Id = id, MaxPacketSize = 1024 };
             var correlationId = Bus.Send(service.WorkQueue, nameof(FileReceiveRoutedMessage), download);
             var packet = Bus.WaitFor(r => r.CorrelationId == correlationId && r.Type == nameof(FilePacketRoutedMessage));
+            var httpDownload = new HttpRequestMessage(HttpMethod.Get, $"{service.HttpUrl}nifile/v1/service-groups/{service.Group}/files/{id}/data");
+            httpDownload.Headers.Add("x-ni-api-key", BusClient.FullAccessKey);
+            var httpBytes = new HttpClient().Send(httpDownload).Content.ReadAsStringAsync().Result;
             var deleted = Bus.Request(service.WorkQueue, new FileDeleteRoutedMessage { Ids = new List<string> { id } });
             var lost = BusJobTests.Upload(Bus, service.WorkQueue, "lost.txt", "x");
             using (var client = new AmazonS3Client("S3RVER", "S3RVER", new AmazonS3Config { ServiceURL = s3.Url, ForcePathStyle = true }))
@@ -67,6 +71,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
             Assert.Equal($"s3://files-lab/Lab/{id}.csv", path);
             Assert.Equal(5L, (long)listed.Body["AvailableFiles"][0]["Size64"]);
             Assert.Equal("a,b,c", Encoding.UTF8.GetString((byte[])packet.Body["Body"]));
+            Assert.Equal("a,b,c", httpBytes);
             Assert.Null(deleted.ErrorName);
             Assert.Empty(Directory.GetFiles(Path.Combine(s3.Folder, "files-lab"), id + "*", SearchOption.AllDirectories));
             Assert.Equal("FileIngestion.CouldNotLocateFile", lostReceive.ErrorName);
