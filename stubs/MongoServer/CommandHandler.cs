@@ -453,7 +453,8 @@ namespace NationalInstruments.Skyline.Stubs.MongoServer
                     {
                         BsonDocument updated = Update.Apply(match, update, false);
                         n++;
-                        if (!updated.Equals(match))
+                        // Byte comparison, as MongoDB's no-op check: BsonDocument.Equals finds 5 and 5L equal, which would drop a change of type.
+                        if (!updated.ToBson().AsSpan().SequenceEqual(match.ToBson()))
                         {
                             collection.Documents[collection.Documents.IndexOf(match)] = updated;
                             modified++;
