@@ -1,6 +1,6 @@
 // Stand-in for the framework's message bus over RabbitMQ: a message travels as the JSON of its
-// object, with AMQP Type = its class name, CorrelationId, ReplyTo and the caller's API key in the
-// header x-ni-api-key.
+// object, with AMQP Type = its message type name, CorrelationId, ReplyTo and the caller's API key
+// in the header x-ni-api-key.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -92,12 +92,26 @@ namespace NationalInstruments.Skyline.MessageBus
             lock (_channel)
             {
                 var properties = _channel.CreateBasicProperties();
-                properties.Type = message.GetType().Name;
+                properties.Type = TypeName(message.GetType());
                 properties.CorrelationId = correlationId;
                 properties.ReplyTo = replyTo;
                 properties.Persistent = persistent;
                 _channel.BasicPublish(exchange, routingKey, false, properties, body);
             }
+        }
+
+        /// <summary>
+        /// The message type a message travels as: its class, or for a class that extends a message
+        /// type (such as an error variant of a completion message) the message type it extends.
+        /// </summary>
+        private static string TypeName(Type type)
+        {
+            while (!type.BaseType.IsAbstract)
+            {
+                type = type.BaseType;
+            }
+
+            return type.Name;
         }
 
         public void Dispose()
