@@ -843,9 +843,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             {
                 try
                 {
-                    id = new BsonObjectId(new ObjectId(request.Id));
+                    id = new BsonObjectId(ObjectId.Parse(request.Id));
                 }
-                catch (BsonException)
+                catch (FormatException)
                 {
                     _amqpServiceCommunicator.PublishResponse(new FileSendResponse(request,
                         new Error(ErrorCodes.FileIngestionInvalidIdFormat, request.Id)));
