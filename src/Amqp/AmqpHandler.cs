@@ -744,7 +744,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                     using (var outStream = File.Open(file.FilePath, mode))
                     {
                         // Send currently available packets
-                        for (int i = file.FirstPacket; i < file.Packets.Count; ++i)
+                        int firstPacket = file.FirstPacket;
+                        for (int i = firstPacket; i < file.Packets.Count; ++i)
                         {
                             if (file.Packets.TryGetValue(i, out var packet))
                             {
@@ -766,7 +767,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                                     return null;
                                 }
                             }
-                            else if (i == file.FirstPacket)
+                            else if (i == firstPacket)
                             {
                                 err = new Error(ErrorCodes.FileIngestionMissingPacket, file.FirstPacket.ToString());
                                 break;
