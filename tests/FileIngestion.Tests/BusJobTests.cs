@@ -30,26 +30,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
 
         private string Queue => _fixture.Service.WorkQueue;
 
-        /// <summary>
-        /// Uploads the text as one packet and returns the new file's id.
-        /// </summary>
-        internal static string Upload(BusClient bus, string queue, string name, string text, string workspace = "ws-default",
-            Dictionary<string, string> properties = null)
-        {
-            properties ??= new Dictionary<string, string>();
-            properties["Name"] = name;
-            var response = bus.Request(queue, new FileSendRequest { Workspace = workspace, Properties = properties });
-            Assert.Null(response.ErrorName);
-            var id = (string)response.Body["Id"];
-            var packet = new FilePacketRoutedMessage { Id = id, PacketNumber = 0, IsLastPacket = true, Body = Encoding.UTF8.GetBytes(text) };
-            var correlationId = bus.Send(response.ReplyTo, nameof(FilePacketRoutedMessage), packet);
-            Assert.Null(bus.WaitFor(r => r.CorrelationId == correlationId).ErrorName);
-            return id;
-        }
-
         private string Upload(string name, string text, string workspace = "ws-default", Dictionary<string, string> properties = null)
         {
-            return Upload(Bus, Queue, name, text, workspace, properties);
+            return Bus.Upload(Queue, Encoding.UTF8.GetBytes(text), name: name, workspace: workspace, properties: properties);
         }
 
         private List<string> ListIds(List<string> ids, string apiKey = BusClient.FullAccessKey)

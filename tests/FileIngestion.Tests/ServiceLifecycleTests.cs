@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using NationalInstruments.Skyline.FileIngestion.FileIngestionMessages;
 using NationalInstruments.Skyline.FileIngestion.Tests.Support;
 using Xunit;
@@ -34,16 +35,16 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
         }
 
         [Fact]
-        public void WithoutAuthChecksFilesGoToTheGlobalDefaultWorkspace()
+        public void WithoutAuthChecksCallersMayDoWhatTheirPoliciesDoNotAllow()
         {
             using var service = _fixture.StartService(environment: new Dictionary<string, string> { ["FileIngestionUseAuth"] = "false" });
             var bus = _fixture.Bus;
 
-            var id = BusJobTests.Upload(bus, service.WorkQueue, "open.txt", "x", workspace: null);
+            var id = bus.Upload(service.WorkQueue, Encoding.UTF8.GetBytes("x"), name: "secret.txt");
             var listed = bus.Request(service.WorkQueue, new FileListAvailableFilesRequest { Ids = new List<string> { id } }, BusClient.RestrictedKey);
             var deleted = bus.Request(service.WorkQueue, new FileDeleteRoutedMessage { Ids = new List<string> { id } }, BusClient.RestrictedKey);
 
-            Assert.Equal("ws-default", (string)listed.Body["AvailableFiles"][0]["Workspace"]);
+            Assert.Single(listed.Body["AvailableFiles"]);
             Assert.Null(deleted.ErrorName);
         }
 

@@ -50,7 +50,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
             using var service = _fixture.StartService(S3Settings(s3));
             Assert.True(service.IsLive, service.Output);
 
-            var id = BusJobTests.Upload(Bus, service.WorkQueue, "report.csv", "a,b,c", "ws-lab");
+            var id = Bus.Upload(service.WorkQueue, Encoding.UTF8.GetBytes("a,b,c"), name: "report.csv", workspace: "ws-lab");
             var path = (string)Bus.Request(service.WorkQueue, new FileGetServerPathRequest { Id = id }).Body["Path"];
             var listed = Bus.Request(service.WorkQueue, new FileListAvailableFilesRequest { Ids = new List<string> { id } });
             var download = new FileReceiveRoutedMessage { Id = id, MaxPacketSize = 1024 };
@@ -60,7 +60,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
             httpDownload.Headers.Add("x-ni-api-key", BusClient.FullAccessKey);
             var httpBytes = new HttpClient().Send(httpDownload).Content.ReadAsStringAsync().Result;
             var deleted = Bus.Request(service.WorkQueue, new FileDeleteRoutedMessage { Ids = new List<string> { id } });
-            var lost = BusJobTests.Upload(Bus, service.WorkQueue, "lost.txt", "x");
+            var lost = Bus.Upload(service.WorkQueue, Encoding.UTF8.GetBytes("x"), name: "lost.txt");
             using (var client = new AmazonS3Client("S3RVER", "S3RVER", new AmazonS3Config { ServiceURL = s3.Url, ForcePathStyle = true }))
             {
                 client.DeleteObjectAsync("files-systemlink-default", $"Default/{lost}.txt").Wait();
@@ -118,7 +118,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
         {
             using var service = _fixture.StartService(new Dictionary<string, string> { ["ExternalMetadata.{group}"] = external.ToString() });
 
-            var id = BusJobTests.Upload(Bus, service.WorkQueue, "side.txt", "x", properties: new Dictionary<string, string> { ["K"] = "v" });
+            var id = Bus.Upload(service.WorkQueue, Encoding.UTF8.GetBytes("x"), name: "side.txt", properties: new Dictionary<string, string> { ["K"] = "v" });
             var path = (string)Bus.Request(service.WorkQueue, new FileGetServerPathRequest { Id = id }).Body["Path"];
 
             Assert.Equal(external, File.Exists(path + ".metadata"));

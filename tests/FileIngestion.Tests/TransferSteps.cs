@@ -42,13 +42,12 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
         /// Uploads the data in packets of the given size, in order, and returns the new file's id
         /// once it is stored.
         /// </summary>
-        public static string Upload(this BusClient bus, string workQueue, byte[] data, int packetSize = 1000)
+        public static string Upload(this BusClient bus, string workQueue, byte[] data, int packetSize = 1000, string name = "data.bin",
+            string workspace = "ws-default", Dictionary<string, string> properties = null)
         {
-            var response = bus.Request(workQueue, new FileSendRequest
-            {
-                Workspace = "ws-default",
-                Properties = new Dictionary<string, string> { ["Name"] = "data.bin" }
-            });
+            properties ??= new Dictionary<string, string>();
+            properties["Name"] = name;
+            var response = bus.Request(workQueue, new FileSendRequest { Workspace = workspace, Properties = properties });
             Assert.Null(response.ErrorName);
             var id = (string)response.Body["Id"];
             var count = Math.Max(1, (data.Length + packetSize - 1) / packetSize);
