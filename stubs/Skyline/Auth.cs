@@ -74,7 +74,17 @@ namespace NationalInstruments.Skyline.MessageBus.Auth
 
         public List<User> Users { get; set; } = new List<User>();
 
+        private static readonly Lazy<ApiKeyStore> Loaded = new Lazy<ApiKeyStore>(Read);
+
+        /// <summary>
+        /// The users and workspaces, read once per process.
+        /// </summary>
         public static ApiKeyStore Load()
+        {
+            return Loaded.Value;
+        }
+
+        private static ApiKeyStore Read()
         {
             var path = Environment.GetEnvironmentVariable(FileSetting);
             if (string.IsNullOrEmpty(path))
