@@ -1003,7 +1003,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                     if (i + request.MaxPacketSize < streamSize)
                     {
                         _traceLogger.Log(_amqpTracePoint, $"Transferring packet {packetIndex}.");
-                        stream.Read(buffer, 0, request.MaxPacketSize);
+                        stream.ReadExactly(buffer, 0, request.MaxPacketSize);
                         _amqpServiceCommunicator.PublishRouted(new FilePacketRoutedMessage(request, request.Id,
                                 packetIndex, false, buffer));
                     }
@@ -1012,7 +1012,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                         _traceLogger.Log(_amqpTracePoint, "Sending last packet.");
                         long bytesToRead = streamSize - i;
                         buffer = new byte[bytesToRead];
-                        stream.Read(buffer, 0, (int)bytesToRead);
+                        stream.ReadExactly(buffer, 0, (int)bytesToRead);
                         _amqpServiceCommunicator.PublishRouted(new FilePacketRoutedMessage(request,
                                 request.Id, packetIndex, true, buffer));
                         break;

@@ -50,15 +50,17 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
             using var service = _fixture.StartService(S3Settings(s3));
             Assert.True(service.IsLive, service.Output);
 
-            var id = Bus.Upload(service.WorkQueue, Encoding.UTF8.GetBytes("a,b,c"), name: "report.csv", workspace: "ws-lab");
+            var data = TransferSteps.RandomBytes(300000);
+            var id = Bus.Upload(service.WorkQueue, data, packetSize: 65536, name: "report.csv", workspace: "ws-lab");
             var path = (string)Bus.Request(service.WorkQueue, new FileGetServerPathRequest { Id = id }).Body["Path"];
             var listed = Bus.Request(service.WorkQueue, new FileListAvailableFilesRequest { Ids = new List<string> { id } });
             var download = new FileReceiveRoutedMessage { Id = id, MaxPacketSize = 1024 };
             var correlationId = Bus.Send(service.WorkQueue, nameof(FileReceiveRoutedMessage), download);
-            var packet = Bus.WaitFor(r => r.CorrelationId == correlationId && r.Type == nameof(FilePacketRoutedMessage));
+            var downloadError = Bus.ReplyFor(correlationId).ErrorName;
+            var packets = Bus.ReceivedSoFar(r => r.CorrelationId == correlationId && r.Type == nameof(FilePacketRoutedMessage));
             var httpDownload = new HttpRequestMessage(HttpMethod.Get, $"{service.HttpUrl}nifile/v1/service-groups/{service.Group}/files/{id}/data");
             httpDownload.Headers.Add("x-ni-api-key", BusClient.FullAccessKey);
-            var httpBytes = new HttpClient().Send(httpDownload).Content.ReadAsStringAsync().Result;
+            var httpBytes = new HttpClient().Send(httpDownload).Content.ReadAsByteArrayAsync().Result;
             var deleted = Bus.Request(service.WorkQueue, new FileDeleteRoutedMessage { Ids = new List<string> { id } });
             var lost = Bus.Upload(service.WorkQueue, Encoding.UTF8.GetBytes("x"), name: "lost.txt");
             using (var client = new AmazonS3Client("S3RVER", "S3RVER", new AmazonS3Config { ServiceURL = s3.Url, ForcePathStyle = true }))
@@ -69,9 +71,11 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
             var lostReceive = Bus.Request(service.WorkQueue, new FileReceiveRequest { Id = lost, MaxPacketSize = 1024 });
 
             Assert.Equal($"s3://files-lab/Lab/{id}.csv", path);
-            Assert.Equal(5L, (long)listed.Body["AvailableFiles"][0]["Size64"]);
-            Assert.Equal("a,b,c", Encoding.UTF8.GetString((byte[])packet.Body["Body"]));
-            Assert.Equal("a,b,c", httpBytes);
+            Assert.Equal((long)data.Length, (long)listed.Body["AvailableFiles"][0]["Size64"]);
+            Assert.Null(downloadError);
+            Assert.Equal(293, packets.Count);
+            Assert.Equal(data, TransferSteps.Join(packets));
+            Assert.Equal(data, httpBytes);
             Assert.Null(deleted.ErrorName);
             Assert.Empty(Directory.GetFiles(Path.Combine(s3.Folder, "files-lab"), id + "*", SearchOption.AllDirectories));
             Assert.Equal("FileIngestion.CouldNotLocateFile", lostReceive.ErrorName);
