@@ -149,6 +149,11 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
         {
             var queriedFiles = QueryFiles(serviceGroup, skip, take, workspace, idsQuery, createdQuery, sizeMinQuery, sizeMaxQuery,
                 pathQuery, extensionQuery, idQuery, propertiesQuery, authResult, out totalCount);
+            if (queriedFiles.Error != null)
+            {
+                return queriedFiles;
+            }
+
             // The path is judged per file. Files the caller may query but whose path it may not
             // read are still returned, with Path set to null.
             foreach (var metadataModel in queriedFiles.Result)

@@ -199,6 +199,30 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
             Assert.Equal(pathShown, Json(response)["availableFiles"].Single()["path"] != null);
         }
 
+        [Fact]
+        public void QueryFilesRefusesKeyWithoutQueryAction()
+        {
+            var keys = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            File.WriteAllText(keys, @"{ ""globalDefaultWorkspace"": ""ws-default"",
+                ""workspaces"": [ { ""id"": ""ws-default"", ""name"": ""Default"", ""enabled"": true } ],
+                ""users"": [ { ""apiKey"": ""service-key"", ""workspaces"": [ ""ws-default"" ],
+                               ""policies"": [ { ""statements"": [ { ""actions"": [ ""*"" ], ""resources"": [ ""*"" ], ""workspace"": ""*"" } ] } ] },
+                             { ""apiKey"": ""download-only-key"", ""workspaces"": [ ""ws-default"" ],
+                               ""policies"": [ { ""statements"": [ { ""actions"": [ ""file:Download"" ], ""resources"": [ ""*"" ], ""workspace"": ""*"" } ] } ] } ] }");
+            try
+            {
+                using var service = _fixture.StartService(environment: new Dictionary<string, string> { ["SKYLINE_API_KEYS_FILE"] = keys });
+
+                var response = Send(HttpMethod.Post, "/nifile/v1/service-groups/" + service.Group + "/query-files", new StringContent("{}", Encoding.UTF8, "application/json"), "download-only-key", service.HttpUrl);
+
+                AssertError(response, HttpStatusCode.Unauthorized, "Skyline.Unauthorized");
+            }
+            finally
+            {
+                File.Delete(keys);
+            }
+        }
+
         [Theory]
         [InlineData("plain.txt", false, null, "plain.txt")]
         [InlineData("a:b?c*.txt", true, "{\"Color\":\"red\"}", "a_b_c_.txt")]
