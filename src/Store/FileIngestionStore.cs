@@ -476,7 +476,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             var isUpdatingName = newProperties.TryGetValue("Name", out var updatingName);
             // The name check runs first and on its own. Its result is reused in the deletion rule
             // below.
-            if (isUpdatingName && updatingName != originalProperties["Name"])
+            if (isUpdatingName && updatingName != originalProperties.GetValueOrDefault("Name"))
             {
                 return true;
             }

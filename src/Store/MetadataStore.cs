@@ -355,12 +355,11 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                 return new ResultTuple<ICollection<FileIngestionMetadataModel>>(new Error(ErrorCodes.FileIngestionValueCannotBeNegative));
             }
 
-            // Take is clamped to the range 0 to 1000. Null or a negative value becomes 1000, 5000
-            // becomes 1000, and 0 is kept. With a take of 0 the Limit sets no page size, so every
-            // match is returned.
+            // Take is clamped to the range 1 to 1000. Null, 0 or a negative value becomes 1000, and
+            // 5000 becomes 1000, so a page never holds more than 1000 matches.
             take = take ?? 1000;
             take = take > 1000 ? 1000 : take;
-            take = take < 0 ? 1000 : take;
+            take = take <= 0 ? 1000 : take;
 
             try
             {
@@ -432,8 +431,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
         /// <returns>metadata object updated</returns>
         public ResultTuple<FileIngestionMetadata> UpdateMetadataProperties(FileIngestionMetadataModel metadataModel, bool replaceExisting, Dictionary<string, string> properties, int? expectedRevision, string workspace, Entity entity)
         {
-            // The record is looked up by its id. With expectedRevision set, the filter also
-            // becomes a compare-and-swap on the revision.
+            // The record is looked up by its id. With an expectedRevision other than 0, the filter
+            // also becomes a compare-and-swap on the revision.
             FilterDefinition<FileIngestionMetadataModel> filter
                 = Builders<FileIngestionMetadataModel>.Filter
                                                       .Where(r =>
@@ -481,9 +480,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                 updates.Add(Builders<FileIngestionMetadataModel>.Update.Set(r => r.Workspace, workspace));
             }
 
-            // A null expectedRevision skips the check entirely. Any other value, 0 included, must
-            // equal the stored revision exactly for the update to happen.
-            if (expectedRevision != null) //only perform the filter if requested and let it always pass through if requested
+            // A null or 0 expectedRevision skips the check entirely. Any other value must equal the
+            // stored revision exactly for the update to happen.
+            if (expectedRevision != null && expectedRevision != 0) //only perform the filter if requested and let it always pass through if requested
             {
                 filter &= Builders<FileIngestionMetadataModel>.Filter.Where(r => r.MetaDataRevision == expectedRevision);
             }
@@ -500,11 +499,11 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                     ReturnDocument = ReturnDocument.After
                 });
 
-                // Null means no document matched. With a revision given, this is reported as a
+                // Null means no document matched. With a revision to check, this is reported as a
                 // revision mismatch, even though a missing id would also end up here.
                 if (updatedMetadataModel == null)
                 {
-                    if (expectedRevision != null)
+                    if (expectedRevision != null && expectedRevision != 0)
                     {
                         return new ResultTuple<FileIngestionMetadata>(new Error(ErrorCodes.FileIngestionMetadataRevisionMismatch, expectedRevision.ToString()));
                     }

@@ -153,12 +153,14 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
 
             var stale = Bus.Request(Queue, new FileUpdateMetadataPropertiesRequest { Id = id, ExpectedRevision = 7, Properties = new Dictionary<string, string>() });
             var moved = Bus.Request(Queue, new FileUpdateMetadataPropertiesRequest { Id = id, ExpectedRevision = 1, Workspace = "ws-lab", Properties = new Dictionary<string, string>() });
+            var anyRevision = Bus.Request(Queue, new FileUpdateMetadataPropertiesRequest { Id = id, ExpectedRevision = 0, Properties = new Dictionary<string, string> { ["B"] = "2" } });
             var restricted = Bus.Request(Queue, new FileUpdateMetadataPropertiesRequest { Id = id, Properties = new Dictionary<string, string> { ["C"] = "3" } }, BusClient.RestrictedKey);
             var inArchive = Bus.Request(Queue, new FileUpdateMetadataPropertiesRequest { Id = archived, Properties = new Dictionary<string, string> { ["C"] = "3" } });
 
             Assert.Equal("FileIngestion.MetadataRevisionMismatch", stale.ErrorName);
             Assert.Null(moved.ErrorName);
             Assert.Equal("ws-lab", (string)moved.Body["Metadata"]["Workspace"]);
+            Assert.Equal(3, (int)anyRevision.Body["Metadata"]["MetaDataRevision"]);
             Assert.Equal("Skyline.Unauthorized", restricted.ErrorName);
             Assert.Equal("Skyline.WorkspaceDisabled", inArchive.ErrorName);
         }

@@ -207,7 +207,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
         [InlineData(0, null, "1000")]
         [InlineData(0, -1, "1000")]
         [InlineData(0, 5000, "1000")]
-        [InlineData(0, 0, "1001")]
+        [InlineData(0, 0, "1000")]
         [InlineData(1000, 0, "1")]
         [InlineData(-1, null, "ValueCannotBeNegative")]
         public void QueryFilesClampsTakeAndRejectsNegativeSkip(int skip, int? take, string expected)
@@ -269,6 +269,21 @@ namespace NationalInstruments.Skyline.FileIngestion.Tests
 
             Assert.Equal(error, result.Error?.Code.Name);
             Assert.Equal(storedRevision, _collection.Find(m => m.Id == A).Single().MetaDataRevision);
+        }
+
+        [Fact]
+        public void UpdateNamesAFileStoredWithoutName()
+        {
+            _collection.InsertOne(new FileIngestionMetadataModel("/p", new FileIngestionMetadata
+            {
+                Id = A, Workspace = "ws-default", ServiceGroup = "Default", Properties = new Dictionary<string, string> { ["Color"] = "red" }
+            }));
+
+            var result = FileStore().UpdateMetadataProperties(A, "Default", false, new Dictionary<string, string> { ["Name"] = "named.txt" }, null,
+                null, null, SignIn("full-access-key"));
+
+            Assert.Null(result.Error);
+            Assert.Equal("Color=red,Name=named.txt", Text(result.Result.Properties));
         }
 
         [Theory]
