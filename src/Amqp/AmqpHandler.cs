@@ -275,21 +275,21 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         private void AllPartialFilePacketsReceived(PartialFile file)
         {
             _traceLogger.Log(_amqpTracePoint, "All partial file packets received.");
+            // Remove the file from partial file now that it has all the file content. Do not dispose of it
+            // since it will be disposed of later once it has been written to disk.
+            lock (_partialFiles)
+            {
+                // The file is taken out of _partialFiles before it is queued for writing, so a
+                // cancel or expiry cannot delete it while a writer stores it.
+                _partialFiles.Remove(file.Id);
+            }
+
             lock (_filesReadyToWrite)
             {
                 _filesReadyToWrite.Enqueue(file);
                 // The release happens under the queue lock, so the semaphore count never exceeds
                 // the number of queued files. A woken writer can therefore always dequeue.
                 _fileWriteSem.Release(1);
-            }
-
-            // Remove the file from partial file now that it has all the file content. Do not dispose of it
-            // since it will be disposed of later once it has been written to disk.
-            lock (_partialFiles)
-            {
-                // The file is taken out of _partialFiles only after it is queued for writing, so a
-                // cancel or expiry arriving in between still finds it.
-                _partialFiles.Remove(file.Id);
             }
         }
 

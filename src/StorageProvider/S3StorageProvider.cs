@@ -117,9 +117,9 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
                 // AggregateException, which the catch unwraps.
                 responseTask.Wait();
 
-                // A file is reported present only when the metadata response lists no missing
-                // metadata entries.
-                bool isFilePresent = responseTask.Result.MissingMeta == 0;
+                // The metadata call succeeded, so the object exists; an absent one throws NotFound,
+                // which the catch reports. MissingMeta only counts user metadata left out.
+                bool isFilePresent = responseTask.Result != null;
 
                 _traceLogger.Log(_s3TracePoint, $"File is present: {isFilePresent}");
                 return new ResultTuple<bool>(isFilePresent);

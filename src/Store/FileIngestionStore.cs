@@ -356,7 +356,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                 fileName = id;
             }
 
-            // Only the int Size is returned here, so a file above Int32.MaxValue reports -1.
+            // Size is stored as a long, so a file above Int32.MaxValue reports its real size.
             fileSize = metadataModel.Size;
             _traceLogger.Log(_fileIngestionStoreTracePoint, "Suggested filename: " + fileName);
 

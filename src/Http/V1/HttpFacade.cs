@@ -128,7 +128,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
             var result = _fileIngestionStore.DeleteFiles(files.Ids, force, _fileIngestionService.ServiceGroupName, entity, request.AuthResult);
             if (result != null)
             {
-                // With exactly one id, the caller gets a plain error response instead of only a
+                // With exactly one id, the caller gets a plain error response instead of a
                 // partial-success body. A single inner error is reported with its own resource id.
                 if (files.Ids.Count == 1)
                 {
@@ -141,6 +141,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
 
                     var arg = result.Args.FirstOrDefault();
                     request.SendResponse(new HttpResponse(new Error(ErrorCode.Lookup(result.Name), arg)));
+                    return null;
                 }
                 return new PartialSuccessResponse()
                 {
