@@ -119,7 +119,7 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
 
                 // The metadata call succeeded, so the object exists; an absent one throws NotFound,
                 // which the catch reports. MissingMeta only counts user metadata left out.
-                bool isFilePresent = responseTask.Result != null;
+                bool isFilePresent = true;
 
                 _traceLogger.Log(_s3TracePoint, $"File is present: {isFilePresent}");
                 return new ResultTuple<bool>(isFilePresent);

@@ -482,7 +482,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
 
             // A null or 0 expectedRevision skips the check entirely. Any other value must equal the
             // stored revision exactly for the update to happen.
-            if (expectedRevision != null && expectedRevision != 0) //only perform the filter if requested and let it always pass through if requested
+            var checkRevision = expectedRevision != null && expectedRevision != 0;
+            if (checkRevision) //only perform the filter if requested and let it always pass through if requested
             {
                 filter &= Builders<FileIngestionMetadataModel>.Filter.Where(r => r.MetaDataRevision == expectedRevision);
             }
@@ -503,7 +504,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                 // revision mismatch, even though a missing id would also end up here.
                 if (updatedMetadataModel == null)
                 {
-                    if (expectedRevision != null && expectedRevision != 0)
+                    if (checkRevision)
                     {
                         return new ResultTuple<FileIngestionMetadata>(new Error(ErrorCodes.FileIngestionMetadataRevisionMismatch, expectedRevision.ToString()));
                     }
