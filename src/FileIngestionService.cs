@@ -153,7 +153,7 @@ namespace NationalInstruments.Skyline.FileIngestion
         {
             // Only the exact value "false" in any letter case turns auth checks off; unset, empty
             // or any other value keeps org-model checks.
-            var authEnvironmentVariable = Environment.GetEnvironmentVariable("FileIngestionUseAuth")?.ToLower();
+            var authEnvironmentVariable = Environment.GetEnvironmentVariable(FileIngestionConstants.UseAuthEnvironmentVariable)?.ToLower();
             if (authEnvironmentVariable != null && authEnvironmentVariable == "false")
             {
                 return new NoCheckAuthHelper();
@@ -185,7 +185,7 @@ namespace NationalInstruments.Skyline.FileIngestion
                 base.GoLive();
             }
 
-            var fileIngestionHttpEnvironmentVariable = Environment.GetEnvironmentVariable("FileIngestionExposeHttp")?.ToLower();
+            var fileIngestionHttpEnvironmentVariable = Environment.GetEnvironmentVariable(FileIngestionConstants.ExposeHttpEnvironmentVariable)?.ToLower();
             // HTTP is on by default: it is skipped only when the variable is set to something
             // other than "true" in any letter case.
             if (fileIngestionHttpEnvironmentVariable == null || fileIngestionHttpEnvironmentVariable == "true")
@@ -324,7 +324,7 @@ namespace NationalInstruments.Skyline.FileIngestion
             }
             
             // Local protocol is the default; only S3 configuration can switch it.
-            _ingestionStorageProviderProtocol = "fis://";
+            _ingestionStorageProviderProtocol = LocalStorageProvider.Protocol;
             // Service groups listed as local never read S3 settings.
             if (!localServiceGroups.Contains(ServiceGroupName))
             {
@@ -404,7 +404,7 @@ namespace NationalInstruments.Skyline.FileIngestion
             // use S3 URLs if backend is S3
             if (_useS3BackEnd)
             {
-                _ingestionStorageProviderProtocol = "s3://";
+                _ingestionStorageProviderProtocol = S3StorageProvider.Protocol;
             }
             return null;
         }

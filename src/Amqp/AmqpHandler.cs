@@ -319,10 +319,10 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                 }
 
                 // Reject packets that would make the file exceed the maximum file size.
-                if (packet.Body.Length > 0x20000000000000 - (file.BytesWritten + file.BytesAvailable))
+                if (packet.Body.Length > FileIngestionService.MaxFileSize - (file.BytesWritten + file.BytesAvailable))
                 {
                     _amqpServiceCommunicator.PublishErrorResponse(file.SendRequester, packet, new Error(
-                        ErrorCodes.FileIngestionMaxSizeExceeded, packet.PacketNumber.ToString(), 0x20000000000000L.ToString()));
+                        ErrorCodes.FileIngestionMaxSizeExceeded, packet.PacketNumber.ToString(), FileIngestionService.MaxFileSize.ToString()));
                     return false;
                 }
 
@@ -407,7 +407,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             _traceLogger.Log(_amqpTracePoint, "Processing partial file.");
             if (_amqpTracePoint.IsEnabled)
             {
-                file.Metadata.Properties.TryGetValue("Name", out var name);
+                file.Metadata.Properties.TryGetValue(FileIngestionService.FileNameProperty, out var name);
                 _traceLogger.Log(_amqpTracePoint, $"File '{name}' {file.BytesWritten} {file.LastPacketTime - file.StartTime} {DateTime.Now - file.StartTime}");
             }
 
@@ -862,7 +862,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             if (workspace == null)
             {
                 // Auth code defaults to true (using false for testing).
-                var useAuth = Environment.GetEnvironmentVariable("FileIngestionUseAuth")?.ToLower();
+                var useAuth = Environment.GetEnvironmentVariable(FileIngestionConstants.UseAuthEnvironmentVariable)?.ToLower();
                 // Authorization is required unless FileIngestionUseAuth is explicitly "false"
                 // (case-insensitive). An unset variable counts as enabled.
                 if (useAuth == null || useAuth != "false") // Error if 'FileIngestionUseAuth' is not set to false.

@@ -91,7 +91,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         {
             // Int2 and Int3 must be read together, low half first, to rebuild Size64.
             var sizes = LongTo2Ints(metadata.Size64);
-            return new AuditEntry(DateTime.UtcNow, "FileIngestion", subType.ToString())
+            return new AuditEntry(DateTime.UtcNow, FileIngestionService.AuditMessageFileIngestionType, subType.ToString())
             {
                 Originator = entity?.Id,
                 UserName = entity?.Name,

@@ -239,7 +239,7 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
             try
             {
                 string originalFileName = null;
-                metadata?.Properties?.TryGetValue("Name", out originalFileName);
+                metadata?.Properties?.TryGetValue(FileIngestionService.FileNameProperty, out originalFileName);
                 UploadToS3(stream, GetS3Key(filePath), originalFileName, bucketName);
             }
             catch (AggregateException e) when (e.InnerException is AmazonS3Exception ex)

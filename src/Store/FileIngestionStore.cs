@@ -231,8 +231,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             }
 
             // Missing Name or RelativePath values reach the file store as null.
-            metadataModel.Properties.TryGetValue("Name", out var name);
-            metadataModel.Properties.TryGetValue("RelativePath", out var relativePath);
+            metadataModel.Properties.TryGetValue(FileIngestionService.FileNameProperty, out var name);
+            metadataModel.Properties.TryGetValue(FileIngestionService.RelativePathProperty, out var relativePath);
 
             // The workspace name, not its id, is handed to the file store for building the path.
             var workspaceName = _authHelper.GetWorkspaceName(metadata.Workspace, authResult);
@@ -351,7 +351,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
 
             String filePath = metadataModel.Path;
             // Without a Name property, the id is the suggested download name.
-            if (!metadataModel.Properties.TryGetValue("Name", out fileName))
+            if (!metadataModel.Properties.TryGetValue(FileIngestionService.FileNameProperty, out fileName))
             {
                 fileName = id;
             }
@@ -473,10 +473,10 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
         /// </summary>
         private bool IsUpdatePrivilegeRequired(Dictionary<string, string> originalProperties, Dictionary<string, string> newProperties, bool replaceExisting)
         {
-            var isUpdatingName = newProperties.TryGetValue("Name", out var updatingName);
+            var isUpdatingName = newProperties.TryGetValue(FileIngestionService.FileNameProperty, out var updatingName);
             // The name check runs first and on its own. Its result is reused in the deletion rule
             // below.
-            if (isUpdatingName && updatingName != originalProperties.GetValueOrDefault("Name"))
+            if (isUpdatingName && updatingName != originalProperties.GetValueOrDefault(FileIngestionService.FileNameProperty))
             {
                 return true;
             }

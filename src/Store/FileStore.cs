@@ -65,7 +65,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                 //If the storage provider protocol is fis then it is local, in the case where the storage provider protocol 
                 //is local and the file path is a full URI complete with protocol then that protocol will override 
                 //and the case would fall through to the "else" below.
-                if (storageProvider.ProviderProtocol.Equals("fis://"))
+                if (storageProvider.ProviderProtocol.Equals(LocalStorageProvider.Protocol))
                 {
                     localStorageProvider = storageProvider;
                 }

@@ -452,9 +452,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             // The caller's dictionary is changed in place, and it must not be null on this path.
             if (replaceExisting)
             {
-                if (!properties.ContainsKey("Name") && metadataModel.Properties.TryGetValue("Name", out string value))
+                if (!properties.ContainsKey(FileIngestionService.FileNameProperty) && metadataModel.Properties.TryGetValue(FileIngestionService.FileNameProperty, out string value))
                 {
-                    properties["Name"] = value;
+                    properties[FileIngestionService.FileNameProperty] = value;
                 }
                 updates.Add(Builders<FileIngestionMetadataModel>.Update
                                                                 .Set(r => r.Properties, properties));

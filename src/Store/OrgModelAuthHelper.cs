@@ -162,7 +162,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             // When the key is missing, TryGetValue overwrites result with null, so the
             // empty-string default only survives when properties itself is null; the fallback on
             // the next line covers the missing-key case.
-            properties?.TryGetValue("Name", out result);
+            properties?.TryGetValue(FileIngestionService.FileNameProperty, out result);
             // A missing or null name always yields an empty string, never null, so ResourceId is
             // never built with a null name.
             return result ?? string.Empty;

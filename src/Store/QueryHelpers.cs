@@ -122,7 +122,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
 
             var authQuery = Builders<FileIngestionMetadataModel>.Filter.AuthQuery(
                 resourceIds,
-                q => q.Properties["Name"],
+                q => q.Properties[FileIngestionService.FileNameProperty],
                 q => q.Workspace);
 
             return new ResultTuple<FilterDefinition<FileIngestionMetadataModel>>(authQuery);
@@ -250,9 +250,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             {
                 case QueryOperator.Equal:
                     // Files without a Name property never match, for either Equal or NotEqual.
-                    return Builders<FileIngestionMetadataModel>.Filter.Where(q => q.Properties.ContainsKey("Name") && q.Properties["Name"].ToUpperInvariant().EndsWith(extensionQuery.Value));
+                    return Builders<FileIngestionMetadataModel>.Filter.Where(q => q.Properties.ContainsKey(FileIngestionService.FileNameProperty) && q.Properties[FileIngestionService.FileNameProperty].ToUpperInvariant().EndsWith(extensionQuery.Value));
                 case QueryOperator.NotEqual:
-                    return Builders<FileIngestionMetadataModel>.Filter.Where(q => q.Properties.ContainsKey("Name") && !q.Properties["Name"].ToUpperInvariant().EndsWith(extensionQuery.Value));
+                    return Builders<FileIngestionMetadataModel>.Filter.Where(q => q.Properties.ContainsKey(FileIngestionService.FileNameProperty) && !q.Properties[FileIngestionService.FileNameProperty].ToUpperInvariant().EndsWith(extensionQuery.Value));
                 default:
                     error = new Error(ErrorCodes.FileIngestionUnsupportedQueryOperator, extensionQuery.Operation.ToString());
                     break;

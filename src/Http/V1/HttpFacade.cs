@@ -7,6 +7,7 @@ using System.Net;
 using System.Threading;
 using Amazon.S3;
 using MongoDB.Bson;
+using NationalInstruments.Internal;
 using NationalInstruments.Skyline.FileIngestion.Extensions;
 using NationalInstruments.Skyline.FileIngestion.FileIngestionMessages;
 using NationalInstruments.Skyline.FileIngestion.Model;
@@ -57,7 +58,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
         RootEndpointResponse IFileIngestionWebService.RootEndpoint(IHttpRequest request)
         {
             _traceLogger.Log(_httpV1InfoPoint, "Root endpoint request.", Thread.CurrentThread.ManagedThreadId);
-            return new RootEndpointResponse() { Version = "23.5.1.49187", V1 = new V1Operations() };
+            return new RootEndpointResponse() { Version = NIAssemblyInfo.FileVersion, V1 = new V1Operations() };
         }
 
         void IFileIngestionWebService.Ping(IHttpRequest request)
@@ -339,12 +340,12 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
             var metadataPart = metadataParts.FirstOrDefault();
 
             _traceLogger.Log(_httpV1InfoPoint, string.Format("Multipart file size = {0}", filePart.Metadata.Size));
-            // 9007199254740992 is 2^53, the largest integer a JSON number (a double) holds
+            // MaxFileSize is 2^53, the largest integer a JSON number (a double) holds
             // exactly. Larger sizes are rejected before any id, metadata or path work is done. The
             // error carries "0" and the limit as its arguments.
-            if (filePart.Metadata.Size > 9007199254740992L)
+            if (filePart.Metadata.Size > FileIngestionService.MaxFileSize)
             {
-                request.SendResponse(new HttpResponse(new Error(ErrorCodes.FileIngestionMaxSizeExceeded, "0", 9007199254740992L.ToString(CultureInfo.InvariantCulture))));
+                request.SendResponse(new HttpResponse(new Error(ErrorCodes.FileIngestionMaxSizeExceeded, "0", FileIngestionService.MaxFileSize.ToString(CultureInfo.InvariantCulture))));
                 return null;
             }
 
@@ -404,9 +405,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
                     clientFileName = clientFileName.Replace(invalidFileNameChar, '_');
                 }
                 // A Name supplied in the metadata part takes precedence over the client file name.
-                if (!metaData.Properties.ContainsKey("Name"))
+                if (!metaData.Properties.ContainsKey(FileIngestionService.FileNameProperty))
                 {
-                    metaData.Properties["Name"] = clientFileName;
+                    metaData.Properties[FileIngestionService.FileNameProperty] = clientFileName;
                 }
             }
 
