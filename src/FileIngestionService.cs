@@ -154,7 +154,7 @@ namespace NationalInstruments.Skyline.FileIngestion
             // Only the exact value "false" in any letter case turns auth checks off; unset, empty
             // or any other value keeps org-model checks.
             var authEnvironmentVariable = Environment.GetEnvironmentVariable(FileIngestionConstants.UseAuthEnvironmentVariable)?.ToLower();
-            if (authEnvironmentVariable != null && authEnvironmentVariable == "false")
+            if (authEnvironmentVariable == "false")
             {
                 return new NoCheckAuthHelper();
             }
@@ -181,9 +181,7 @@ namespace NationalInstruments.Skyline.FileIngestion
             // The AMQP controller is built before base.GoLive so a handler exists when subscribers
             // begin delivering messages.
             InitializeAmqpController();
-            {
-                base.GoLive();
-            }
+            base.GoLive();
 
             var fileIngestionHttpEnvironmentVariable = Environment.GetEnvironmentVariable(FileIngestionConstants.ExposeHttpEnvironmentVariable)?.ToLower();
             // HTTP is on by default: it is skipped only when the variable is set to something
@@ -346,7 +344,7 @@ namespace NationalInstruments.Skyline.FileIngestion
             #pragma warning disable SA1011 // Closing square bracket should be spaced correctly
             #pragma warning disable SA1025 // Code should not contain multiple whitespace in a row
             var s3BackEndBucketRegion = ConfigurationManagerService.GetValue(fileIngestionSection, "S3BackEndBucketRegion", String.Empty);
-            var s3BackEndBucketNameKey = ConfigurationManagerService.GetValue(fileIngestionSection, "S3BackEndBucketName", String.Empty);
+            var s3BackEndBucketName = ConfigurationManagerService.GetValue(fileIngestionSection, "S3BackEndBucketName", String.Empty);
             var s3BackEndAccessKeyId = ConfigurationManagerService.GetValue(fileIngestionSection, "S3BackEndAccessKeyId", String.Empty);
             var s3BackEndSecretKey = ConfigurationManagerService.GetValue(fileIngestionSection, "S3BackEndSecretKey", String.Empty);
             var s3BackEndFolderName = ConfigurationManagerService.GetValue(fileIngestionSection, "S3BackEndFolderName", String.Empty);
@@ -357,10 +355,10 @@ namespace NationalInstruments.Skyline.FileIngestion
 
             // Any one of region, bucket, key id or secret being set means S3 was intended; region
             // and bucket are then both required.
-            if (!string.IsNullOrEmpty(s3BackEndBucketRegion) || !string.IsNullOrEmpty(s3BackEndBucketNameKey) ||
+            if (!string.IsNullOrEmpty(s3BackEndBucketRegion) || !string.IsNullOrEmpty(s3BackEndBucketName) ||
                 !string.IsNullOrEmpty(s3BackEndAccessKeyId) || !string.IsNullOrEmpty(s3BackEndSecretKey))
             {
-                if (string.IsNullOrEmpty(s3BackEndBucketRegion) || string.IsNullOrEmpty(s3BackEndBucketNameKey))
+                if (string.IsNullOrEmpty(s3BackEndBucketRegion) || string.IsNullOrEmpty(s3BackEndBucketName))
                 {
                     TraceLogger.Error("Invalid S3 Backend File Ingestion configuration. Please check FileIngestion.json in Config directory");
                     return new Error(ErrorCodes.FileIngestionInvalidConfiguration);
@@ -397,7 +395,7 @@ namespace NationalInstruments.Skyline.FileIngestion
                 var s3Client = string.IsNullOrEmpty(s3BackEndAccessKeyId)
                     ? new AmazonS3Client(s3Config)
                     : new AmazonS3Client(s3BackEndAccessKeyId, s3BackEndSecretKey, s3Config);
-                var s3StorageProvider = new S3StorageProvider(TraceLogger, s3Client, s3BackEndBucketNameKey, s3BackEndFolderName);
+                var s3StorageProvider = new S3StorageProvider(TraceLogger, s3Client, s3BackEndBucketName, s3BackEndFolderName);
                 _storageProviders.Add(s3StorageProvider);
             }
 

@@ -304,7 +304,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         {
             _traceLogger.Log(_amqpTracePoint, "Adding packet to partial file.");
 
-            var flushRequired = false;
+            var dropUpload = false;
             lock (file)
             {
                 // Add packet to collection of incoming packets for this file.
@@ -348,7 +348,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                         {
                             // A second last packet means the packet numbering cannot be trusted,
                             // so the upload is dropped as with a duplicate.
-                            flushRequired = true;
+                            dropUpload = true;
                             _traceLogger.Error($"Received two Last Packets ({file.LastPacket}, {packet.PacketNumber}) for {file.Id}");
                         }
                     }
@@ -357,12 +357,12 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                 {
                     // Packet has the same key so ignore the packet (can happen if there is a resend because
                     // the client does not know the server has successfully received the packet).
-                    flushRequired = true;
+                    dropUpload = true;
                     var err = new Error(ErrorCodes.FileIngestionDuplicatePacket, packet.PacketNumber.ToString(), file.Id.ToString());
                     _traceLogger.Error(err);
                 }
 
-                if (flushRequired)
+                if (dropUpload)
                 {
                     lock (_partialFiles)
                     {
@@ -535,9 +535,8 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                             }
                             else // Should never happen (means packets are corrupt somehow).
                             {
-                                var error = new Error(ErrorCodes.FileIngestionMissingPacket, i.ToString());
-                                _traceLogger.Error(error);
-                                err = error;
+                                err = new Error(ErrorCodes.FileIngestionMissingPacket, i.ToString());
+                                _traceLogger.Error(err);
                                 break;
                             }
                         }
@@ -547,11 +546,11 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                         // rather than nothing from the end of the stream.
                         stream.Position = 0;
 
-                        var path = _fileIngestionStore.UploadFile(file.FilePath, _serviceGroupName, stream, mode, file.Metadata, FileIngestionService.EmptyEntity, file.AuthResult);
-                        if (path.Error != null)
+                        var uploadResult = _fileIngestionStore.UploadFile(file.FilePath, _serviceGroupName, stream, mode, file.Metadata, FileIngestionService.EmptyEntity, file.AuthResult);
+                        if (uploadResult.Error != null)
                         {
-                            _traceLogger.Error("Error while storing file.", path.Error);
-                            err = path.Error;
+                            _traceLogger.Error("Error while storing file.", uploadResult.Error);
+                            err = uploadResult.Error;
                         }
                     }
 
@@ -865,7 +864,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                 var useAuth = Environment.GetEnvironmentVariable(FileIngestionConstants.UseAuthEnvironmentVariable)?.ToLower();
                 // Authorization is required unless FileIngestionUseAuth is explicitly "false"
                 // (case-insensitive). An unset variable counts as enabled.
-                if (useAuth == null || useAuth != "false") // Error if 'FileIngestionUseAuth' is not set to false.
+                if (useAuth != "false") // Error if 'FileIngestionUseAuth' is not set to false.
                 {
                     _amqpServiceCommunicator.PublishResponse(new FileSendResponse(request, new Error(WebServicesErrorCodes.Unauthorized)));
                     return;
@@ -937,9 +936,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                 return;
             }
 
-            var requester = metadataResult.Result.FirstOrDefault();
+            var metadataModel = metadataResult.Result.FirstOrDefault();
 
-            if (requester == null)
+            if (metadataModel == null)
             {
                 var err = new Error(ErrorCodes.FileIngestionIdNotFound, request.Id);
                 _amqpServiceCommunicator.PublishGenericResponse(request, err);
@@ -947,7 +946,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             }
 
             // Verify path exists
-            var path = requester.Path;
+            var path = metadataModel.Path;
             if (string.IsNullOrEmpty(path))
             {
                 var err = new Error(ErrorCodes.FileIngestionCouldNotLocateFile, path);
@@ -956,7 +955,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             }
 
             _traceLogger.Log(_amqpTracePoint, "Receive file request accessing file at path: " + path);
-            var error = _fileIngestionStore.DownloadFile(requester.Id, _serviceGroupName, message.AuthResult, out _, out _, out var stream);
+            var error = _fileIngestionStore.DownloadFile(metadataModel.Id, _serviceGroupName, message.AuthResult, out _, out _, out var stream);
             if (error != null)
             {
                 _amqpServiceCommunicator.PublishGenericResponse(request, error);
@@ -1049,21 +1048,21 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                 return;
             }
 
-            var requester = metadataResult.Result.FirstOrDefault();
+            var metadataModel = metadataResult.Result.FirstOrDefault();
 
             // Call succeeded, but file id not found.
-            if (requester == null)
+            if (metadataModel == null)
             {
                 _amqpServiceCommunicator.PublishResponse(new FileReceiveResponse(request,
                     new Error(ErrorCodes.FileIngestionIdNotFound, request.Id)));
                 return;
             }
 
-            var path = requester.Path;
+            var path = metadataModel.Path;
 
             // Call succeeded and file id found.
             _traceLogger.Log(_amqpTracePoint, "Receive file request accessing file at path: " + path);
-            var receiveHandler = new ReceiveRequester(request, path, requester.ToFileIngestionMetadata());
+            var receiveHandler = new ReceiveRequester(request, path, metadataModel.ToFileIngestionMetadata());
             var fileExists = _fileIngestionStore.IsFilePresent(path);
 
             if (fileExists.Error != null)
@@ -1348,15 +1347,15 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         {
             _traceLogger.Log(_amqpTracePoint, "Receive list available files.");
             var request = message.ToFileListAvailableFilesRequest();
-            var store = _fileIngestionStore.ListFiles(request.Ids, _serviceGroupName, request.Skip, request.Take, request.OrderBy,
-                                                          request.OrderByDescending, message.AuthResult, out var list);
+            var result = _fileIngestionStore.ListFiles(request.Ids, _serviceGroupName, request.Skip, request.Take, request.OrderBy,
+                                                          request.OrderByDescending, message.AuthResult, out var totalCount);
             // Totals beyond int.MaxValue are reported as -1, because the response carries an int
             // count.
-            var count = list > int.MaxValue ? -1 : (int)list;
+            var count = totalCount > int.MaxValue ? -1 : (int)totalCount;
             _amqpServiceCommunicator.PublishResponse(
-                store.HasError ? new FileListAvailableFilesResponse(request, store.Error)
+                result.HasError ? new FileListAvailableFilesResponse(request, result.Error)
                             : new FileListAvailableFilesResponse(request,
-                                                                 store.Result.Select(m => m.ToFileIngestionMetadata()).ToList(), count));
+                                                                 result.Result.Select(m => m.ToFileIngestionMetadata()).ToList(), count));
         }
 
         /// <summary>
@@ -1368,16 +1367,16 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         {
             _traceLogger.Log(_amqpTracePoint, "Receive query available files.");
             var request = message.ToFileQueryAvailableFilesRequest();
-            var store = _fileIngestionStore.QueryFiles(_serviceGroupName, request.Skip, request.Take, null, null, request.CreatedQuery, request.SizeMinQuery,
+            var result = _fileIngestionStore.QueryFiles(_serviceGroupName, request.Skip, request.Take, null, null, request.CreatedQuery, request.SizeMinQuery,
                                                           request.SizeMaxQuery, request.PathQuery, request.ExtensionQuery,
-                                                          request.IdQuery, request.PropertiesQuery, message.AuthResult, out var list);
+                                                          request.IdQuery, request.PropertiesQuery, message.AuthResult, out var totalCount);
 
             // Same rule as the list query: a total that cannot fit in an int is sent as -1.
-            var count = list > int.MaxValue ? -1 : (int)list;
+            var count = totalCount > int.MaxValue ? -1 : (int)totalCount;
             _amqpServiceCommunicator.PublishResponse(
-                store.HasError ? new FileQueryAvailableFilesResponse(request, store.Error)
+                result.HasError ? new FileQueryAvailableFilesResponse(request, result.Error)
                             : new FileQueryAvailableFilesResponse(request,
-                                                                store.Result.Select(m => m.ToFileIngestionMetadata()).ToList(), count));
+                                                                result.Result.Select(m => m.ToFileIngestionMetadata()).ToList(), count));
         }
 
         /// <summary>
@@ -1439,7 +1438,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
             // Cancelling an id that is not an ObjectId, or that is not currently uploading, is
             // reported as not found.
             _amqpServiceCommunicator.PublishGenericResponse(request,
-                                    found == false ? new Error(ErrorCodes.FileIngestionIdNotFound, request.Id) : null);
+                                    !found ? new Error(ErrorCodes.FileIngestionIdNotFound, request.Id) : null);
         }
 
         /// <summary>
@@ -1467,7 +1466,6 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
         {
             _traceLogger.Log(_amqpTracePoint, "Receive get server file path request.");
             var request = message.ToFileGetServerPathRequest();
-            string id = request.Id;
 
             var metadataResult = _fileIngestionStore.QueryFiles(_serviceGroupName, 0, 1, null, new IdsQuery { Ids = new List<string> { request.Id } }, null, null, null,
                                                                     null, null, null, null, request.AuthResult, out _);
@@ -1479,18 +1477,18 @@ namespace NationalInstruments.Skyline.FileIngestion.Amqp
                 return;
             }
 
-            var requester = metadataResult.Result.FirstOrDefault();
+            var metadataModel = metadataResult.Result.FirstOrDefault();
 
             // Call succeeded, no error but file id not found.
-            if (requester == null)
+            if (metadataModel == null)
             {
                 _amqpServiceCommunicator.PublishResponse(new FileGetServerPathResponse(request,
-                                                            new Error(ErrorCodes.FileIngestionIdNotFound, id)));
+                                                            new Error(ErrorCodes.FileIngestionIdNotFound, request.Id)));
                 return;
             }
 
             // Call succeeded and file id found.
-            _amqpServiceCommunicator.PublishResponse(new FileGetServerPathResponse(request, requester.Path));
+            _amqpServiceCommunicator.PublishResponse(new FileGetServerPathResponse(request, metadataModel.Path));
         }
         #endregion
 
