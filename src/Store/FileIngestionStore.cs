@@ -435,9 +435,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             {
                 // These are the found ids the file store did not delete, kept in input order. Each
                 // is paired with its file store error.
-                var allIds = fileIngestionMetadataModels.Select(qr => qr.Id).Except(deletedModelIds);
+                var notDeletedIds = fileIngestionMetadataModels.Select(qr => qr.Id).Except(deletedModelIds);
                 // Since DeleteFiles will return in the same order as the input, we can just do a zip.
-                foreach (var res in fileStoreErrors.Zip(allIds, (err, id) => new { Error = err, Id = id }))
+                foreach (var res in fileStoreErrors.Zip(notDeletedIds, (err, id) => new { Error = err, Id = id }))
                 {
                     httpErrors.AddInnerError(res.Error, "file", res.Id);
                 }
@@ -492,14 +492,14 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
 
             if (replaceExisting)
             {
-                var durPropertiesViewDeletionOnly = originalProperties.Except(newProperties);
+                var removedProperties = originalProperties.Except(newProperties);
 
                 // Under replace mode, original pairs missing from the new set are removals.
                 // Removing exactly one pair needs no update privilege unless the name is also
                 // being changed. Removing two or more pairs, or one pair alongside a name change,
                 // needs the privilege. For example, original {Name=a, X=1} with new {Name=a}
                 // leaves one removal and no name change, so the result is false.
-                if (durPropertiesViewDeletionOnly.Any() && (durPropertiesViewDeletionOnly.Count() != 1 || isUpdatingName))
+                if (removedProperties.Any() && (removedProperties.Count() != 1 || isUpdatingName))
                 {
                     return true;
                 }

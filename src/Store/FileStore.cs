@@ -22,9 +22,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
         private readonly IAmqpServiceCommunicator _amqpServiceCommunicator;
         private readonly ITraceLogger _traceLogger;
         private readonly TracePoint _fileStoreTracePoint;
-        private readonly List<StorageProvider.IStorageProvider> _storageProviders;
+        private readonly List<IStorageProvider> _storageProviders;
         private readonly string _ingestionStorageProviderProtocol;
-        private readonly StorageProvider.IStorageProvider _ingestionStorageProvider;
+        private readonly IStorageProvider _ingestionStorageProvider;
         #region Constructor
         /// <summary>
         /// This is the constructor for the FileStore
@@ -34,7 +34,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
         /// <param name="traceLogger">Trace Logger</param>
         /// <param name="storageProviders">The different storage providers for the service</param>
         /// <param name="ingestionStorageProviderProtocol">The storage provider that will be used for new file ingestion</param>
-        public FileStore(IAmqpServiceCommunicator amqpServiceCommunicator, IMetadataStore metadataStore, ITraceLogger traceLogger, List<StorageProvider.IStorageProvider> storageProviders, string ingestionStorageProviderProtocol) 
+        public FileStore(IAmqpServiceCommunicator amqpServiceCommunicator, IMetadataStore metadataStore, ITraceLogger traceLogger, List<IStorageProvider> storageProviders, string ingestionStorageProviderProtocol) 
         {
             //Initialize the amqp communicator
             _amqpServiceCommunicator = amqpServiceCommunicator;
@@ -93,7 +93,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
         /// This method gets the storage provider based upon the configured ingestion storage provider protocol
         /// </summary>
         /// <returns>The storage provider used for new file ingestion</returns>
-        private StorageProvider.IStorageProvider GetIngestionStorageProvider()
+        private IStorageProvider GetIngestionStorageProvider()
         {
             foreach (var storageProvider in _storageProviders)
             {
@@ -141,7 +141,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                                                 Stream stream,
                                                 FileMode mode,
                                                 FileIngestionMetadata metadata,
-                                                FileIngestionMessages.Entity entity)
+                                                Entity entity)
         {
             _traceLogger.Log(_fileStoreTracePoint, "Uploading file.");
             // New uploads always go to the ingestion provider, whatever protocol the given path
@@ -191,7 +191,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             {
                 return storageProvider.GetFileStream(filePath);
             }
-            catch(Exception ex) when (ex is IOException)
+            catch (IOException)
             {
                 return new ResultTuple<Stream>(new Error(ErrorCodes.FileIngestionCouldNotLocateFile,
                     new string[] { filePath }));
@@ -206,7 +206,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
         /// <param name="filesToDelete">Metadata of the files to delete</param>
         /// <param name="force">Value indicating whether or not to force the deletion or treat a missing file as error</param>
         /// <returns>List of files that are deleted along with the list of errors encountered in deleting a file</returns>
-        public IEnumerable<Error> DeleteFiles(ICollection<FileIngestionMetadataModel> filesToDelete, bool force, NationalInstruments.Skyline.FileIngestion.FileIngestionMessages.Entity entity, out IEnumerable<string> filesDeleted)
+        public IEnumerable<Error> DeleteFiles(ICollection<FileIngestionMetadataModel> filesToDelete, bool force, Entity entity, out IEnumerable<string> filesDeleted)
         { 
             var errors = new List<Error>();
 

@@ -101,15 +101,15 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                         .In("_id", idQueryValues);
             }
 
-            var query = QueryHelpers.GenerateAuthQuery(resourceIds);
-            if (query.HasError)
+            var authQueryResult = QueryHelpers.GenerateAuthQuery(resourceIds);
+            if (authQueryResult.HasError)
             {
                 totalCount = 0;
-                return new ResultTuple<ICollection<FileIngestionMetadataModel>>(query.Error);
+                return new ResultTuple<ICollection<FileIngestionMetadataModel>>(authQueryResult.Error);
             }
             // The auth filter is always ANDed on last, so a caller can never widen the result past
             // the resources it is allowed to see.
-            find = (find == null) ? query.Result : find & query.Result;
+            find = (find == null) ? authQueryResult.Result : find & authQueryResult.Result;
 
             SortDefinition<FileIngestionMetadataModel> sort = null;
             if (!string.IsNullOrEmpty(orderBy))
@@ -463,14 +463,14 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             {
                 if (properties != null)
                 {
-                    foreach (var kpv in properties)
+                    foreach (var kvp in properties)
                     {
                         // Keys are encoded before they become part of a dotted field path. A raw
                         // key could contain characters, such as ".", that MongoDB would read as
                         // path syntax. Each key is set on its own, and keys not listed are left as
                         // they are.
-                        var fieldName = $"properties.{kpv.Key.EncodeKeyForMongo()}";
-                        updates.Add(Builders<FileIngestionMetadataModel>.Update.Set(fieldName, kpv.Value));
+                        var fieldName = $"properties.{kvp.Key.EncodeKeyForMongo()}";
+                        updates.Add(Builders<FileIngestionMetadataModel>.Update.Set(fieldName, kvp.Value));
                     }
                 }
             }
@@ -483,7 +483,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             // A null or 0 expectedRevision skips the check entirely. Any other value must equal the
             // stored revision exactly for the update to happen.
             var checkRevision = expectedRevision != null && expectedRevision != 0;
-            if (checkRevision) //only perform the filter if requested and let it always pass through if requested
+            if (checkRevision)
             {
                 filter &= Builders<FileIngestionMetadataModel>.Filter.Where(r => r.MetaDataRevision == expectedRevision);
             }

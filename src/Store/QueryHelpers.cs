@@ -173,8 +173,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             // empty, so Equal matches nothing and NotEqual matches every file rather than failing
             // the query.
             var validIds = new List<string>();
-            ObjectId objectId;
-            if (ObjectId.TryParse(idQuery.Value, out objectId))
+            if (ObjectId.TryParse(idQuery.Value, out _))
             {
                 validIds.Add(idQuery.Value);
             }
@@ -207,11 +206,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
 
             // ToList materialises the filtered ids so the filter captures a fixed list rather than
             // a deferred query.
-            var validIds = idsQuery.Ids.Where(id =>
-            {
-                ObjectId objectId;
-                return ObjectId.TryParse(id, out objectId);
-            }).ToList();
+            var validIds = idsQuery.Ids.Where(id => ObjectId.TryParse(id, out _)).ToList();
 
             switch (idsQuery.Operation)
             {
