@@ -166,7 +166,7 @@ namespace NationalInstruments.Skyline.FileIngestion
             return 5;
         }
 
-        private static async Task RunMigrationFourAsync(IMongoCollection<BsonDocument> metadataCollection, IAmqpServiceCommunicator amqpServiceCommunicatorAndNotifier)
+        private static async Task RunMigrationFourAsync(IMongoCollection<BsonDocument> metadataCollection, IAmqpServiceCommunicator amqpServiceCommunicator)
         {
             var bulkSetSizeToInt64 = new List<WriteModel<BsonDocument>>();
             var allRecordsFilter = Builders<BsonDocument>.Filter.Empty;
@@ -211,7 +211,7 @@ namespace NationalInstruments.Skyline.FileIngestion
 
                 // An audit entry is published for every record, whether or not its size had to be
                 // rewritten.
-                amqpServiceCommunicatorAndNotifier.AddToAuditTrail(FileIngestionService.EmptyEntity, fileMetadata, FileIngestionService.AuditMessageFileIngestionSubTypes.Added);
+                amqpServiceCommunicator.AddToAuditTrail(FileIngestionService.EmptyEntity, fileMetadata, FileIngestionService.AuditMessageFileIngestionSubTypes.Added);
             }).ConfigureAwait(false);
 
             // Flushes the remainder smaller than a full batch of 1000.

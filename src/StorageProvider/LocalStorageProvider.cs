@@ -145,9 +145,9 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
                 _traceLogger.Log(_localStorageTracePoint, $"File is present: {isFilePresent}");
                 return new ResultTuple<bool>(isFilePresent);
             }
-            catch (Exception ex) when (ex is IOException)
+            catch (IOException)
             {
-                Error error = new Error(ErrorCodes.FileIngestionErrorOpeningFile, new[] { filePath });
+                Error error = new Error(ErrorCodes.FileIngestionErrorOpeningFile, filePath);
                 _traceLogger.Error(error);
                 return new ResultTuple<bool>(error);
             }

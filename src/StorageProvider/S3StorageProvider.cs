@@ -214,10 +214,10 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
                 string key = GetS3Key(filePath);
                 // A new TransferUtility is made per call. The returned stream reads from the
                 // service, and the caller must dispose it.
-                var s3Download = new TransferUtility(_amazonS3Client);
+                var transferUtility = new TransferUtility(_amazonS3Client);
                 string bucketName = RetrieveBucketName(filePath);
 
-                Task<Stream> responseTask = s3Download.OpenStreamAsync(bucketName, key, _cancellation.Token);
+                Task<Stream> responseTask = transferUtility.OpenStreamAsync(bucketName, key, _cancellation.Token);
                 responseTask.Wait();
 
                 return new ResultTuple<Stream>(responseTask.Result);
@@ -334,16 +334,14 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
 
         private string GetS3Key(string filePath)
         {
-            string fileName = filePath.Split("//").Last();
-            return fileName.Substring(fileName.IndexOf('/') + 1);
+            string bucketAndKey = filePath.Split("//").Last();
+            return bucketAndKey.Substring(bucketAndKey.IndexOf('/') + 1);
         }
 
         private string RetrieveBucketName(string filePath)
         {
-            string fileName = filePath.Split("//").Last();
-            fileName = fileName.Substring(0, fileName.IndexOf('/'));
-
-            return fileName;
+            string bucketAndKey = filePath.Split("//").Last();
+            return bucketAndKey.Substring(0, bucketAndKey.IndexOf('/'));
         }
 
         [SuppressMessage("Globalization", "CA1308:Normalize strings to uppercase",
