@@ -15,7 +15,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
     {
         public FileMetadata(AuthResult authResult, string serviceGroup, string fileId)
         {
-            Links = new Dictionary<string, Link>() {};
+            Links = new Dictionary<string, Link>();
             var selfLink = $"/nifile/v1/service-groups/{serviceGroup}/files/{fileId}";
             Links["self"] = new Link{
                 Href = selfLink

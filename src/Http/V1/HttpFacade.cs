@@ -116,9 +116,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
             var result = _fileIngestionStore.ListFiles(ids, _fileIngestionService.ServiceGroupName, skip, take, orderBy, orderByDescending, request.AuthResult, out var numEntriesInDb);
             if (result.Error != null)
             {
-                return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Error), numEntriesInDb, HttpFacade.FilesUrlSegment);
+                return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Error), numEntriesInDb, FilesUrlSegment);
             }
-            return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Result.Select(m => m.ToFileMetadata(request.AuthResult)).ToList()), numEntriesInDb, HttpFacade.FilesUrlSegment);
+            return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Result.Select(m => m.ToFileMetadata(request.AuthResult)).ToList()), numEntriesInDb, FilesUrlSegment);
         }
 
         /// <inheritdoc />
@@ -296,10 +296,10 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
 
             if (result.Error != null)
             {
-                return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Error), numEntriesInDb, FileIngestion.Http.V1.HttpFacade.QueryUrlSegment);
+                return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Error), numEntriesInDb, QueryUrlSegment);
             }
 
-            return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Result.Select(m => m.ToFileMetadata(request.AuthResult)).ToList()), numEntriesInDb, FileIngestion.Http.V1.HttpFacade.QueryUrlSegment);
+            return BuildAvailableFilesResponse(request, new ResultTuple<List<FileMetadata>>(result.Result.Select(m => m.ToFileMetadata(request.AuthResult)).ToList()), numEntriesInDb, QueryUrlSegment);
         }
 
         /// <inheritdoc />
@@ -450,9 +450,9 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
                     File.Delete(partialFile.FilePath);
                 }
                 catch { }
-                if (ex is SkylineException)
+                if (ex is SkylineException skylineException)
                 {
-                    var error = (ex as SkylineException).Error;
+                    var error = skylineException.Error;
                     if (error != null)
                     {
                         request.SendResponse(new HttpResponse(error));
@@ -496,7 +496,6 @@ namespace NationalInstruments.Skyline.FileIngestion.Http.V1
                 return null;
             }
             var response = new QueryResponse(request.AuthResult, selfUrl);
-            response.AvailableFiles = new List<FileMetadata>(result.Result.Count);
             response.TotalCount = totalCount;
             response.AvailableFiles = result.Result;
             return response;
