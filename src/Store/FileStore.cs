@@ -194,7 +194,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
             catch (IOException)
             {
                 return new ResultTuple<Stream>(new Error(ErrorCodes.FileIngestionCouldNotLocateFile,
-                    new string[] { filePath }));
+                    filePath));
             }
         }
         #endregion
@@ -270,7 +270,7 @@ namespace NationalInstruments.Skyline.FileIngestion.Store
                     {
                         // The error carries the file id, not its path, unlike DownloadFile's
                         // error.
-                        var fileNotFoundError = new Error(ErrorCodes.FileIngestionCouldNotLocateFile, new string[] { metadata.Id });
+                        var fileNotFoundError = new Error(ErrorCodes.FileIngestionCouldNotLocateFile, metadata.Id);
                         _traceLogger.Error(fileNotFoundError);
                         errors.Add(fileNotFoundError);
                     }
