@@ -118,7 +118,7 @@ namespace NationalInstruments.Skyline.FileIngestion.StorageProvider
                 responseTask.Wait();
 
                 // The metadata call succeeded, so the object exists; an absent one throws NotFound,
-                // which the catch reports. MissingMeta only counts user metadata left out.
+                // which the catch reports.
                 bool isFilePresent = true;
 
                 _traceLogger.Log(_s3TracePoint, $"File is present: {isFilePresent}");
